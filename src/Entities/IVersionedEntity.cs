@@ -1,0 +1,21 @@
+using Verdict.RuleEngine.Versioning;
+
+namespace Verdict.RuleEngine.EntityFrameworkCore.Entities;
+
+/// <summary>Common columns shared by the versioned entity types.</summary>
+internal interface IVersionedEntity
+{
+    /// <summary>
+    /// Lets VersioningStore apply transitions to any versioned entity without knowing its concrete
+    /// type.
+    /// </summary>
+    RulesetState State { get; set; }
+
+    DateTimeOffset UpdatedAt { get; set; }
+
+    string? ApprovedBy { get; set; }
+
+    DateTimeOffset? PublishedAt { get; set; }
+
+    DateTimeOffset? DeprecatedAt { get; set; }
+}
