@@ -20,7 +20,7 @@ internal static class VersioningStore
     }
 
     /// <summary>
-    /// Blocks publishing to Active when four-eyes is on and the actor matches the author, ignoring
+    /// Blocks publishing when four-eyes is on and the actor matches the author, ignoring
     /// case, so "Ann" cannot approve a version by "ann".
     /// </summary>
     internal static void EnsureFourEyes(
@@ -30,7 +30,7 @@ internal static class VersioningStore
         string author,
         string entityDisplay)
     {
-        if (toState == RulesetState.Active
+        if (toState == RulesetState.Published
             && options.RequireFourEyesPublish
             && string.Equals(actor, author, StringComparison.OrdinalIgnoreCase))
         {
@@ -41,13 +41,13 @@ internal static class VersioningStore
 
     internal static void ApplyTransition(IVersionedEntity entity, RulesetState toState, string actor, DateTimeOffset now)
     {
-        // Only Active and Deprecated stamp extra fields; any other target state just updates State
+        // Only Published and Deprecated stamp extra fields; any other target state just updates State
         // and UpdatedAt.
         entity.State = toState;
         entity.UpdatedAt = now;
         switch (toState)
         {
-            case RulesetState.Active:
+            case RulesetState.Published:
                 // ApprovedBy records whoever published, which four-eyes may require to differ from
                 // the author.
                 entity.ApprovedBy = actor;
