@@ -28,19 +28,19 @@ public sealed class EfContractSchemaStore : IContractSchemaStore
     {
         // Read-only lookup: AsNoTracking keeps the loaded entity out of the change tracker, so a
         // later SaveAsync on this context starts from a fresh query.
-        var x = await _db.ContractSchemas.AsNoTracking()
+        var entity = await _db.ContractSchemas.AsNoTracking()
             .FirstOrDefaultAsync(x => x.Id == @ref.Id && x.Version == @ref.Version, ct)
             .ConfigureAwait(false);
-        if (x is null)
+        if (entity is null)
         {
             return null;
         }
 
         // A stored JSON null deserializes to null; it is read as an empty field list rather than
         // failing.
-        var fields = JsonSerializer.Deserialize<List<ContractField>>(x.Fields, DslJson.Options)
+        var fields = JsonSerializer.Deserialize<List<ContractField>>(entity.Fields, DslJson.Options)
                      ?? new List<ContractField>();
-        return ContractSchema.Create(x.Id, x.Version, fields);
+        return ContractSchema.Create(entity.Id, entity.Version, fields);
     }
 
     public async Task SaveAsync(ContractSchema schema, CancellationToken ct)
