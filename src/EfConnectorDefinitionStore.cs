@@ -1,6 +1,7 @@
 using System.Text.Json.Nodes;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Logging.Abstractions;
 using Verdict.RuleEngine.Abstractions;
 using Verdict.RuleEngine.Connectors;
 using Verdict.RuleEngine.Dsl;
@@ -23,7 +24,7 @@ public sealed class EfConnectorDefinitionStore : IConnectorDefinitionStore
         _db = db ?? throw new ArgumentNullException(nameof(db));
         _options = options ?? throw new ArgumentNullException(nameof(options));
         _time = timeProvider ?? TimeProvider.System;
-        _logger = logger ?? Microsoft.Extensions.Logging.Abstractions.NullLogger<EfConnectorDefinitionStore>.Instance;
+        _logger = logger ?? NullLogger<EfConnectorDefinitionStore>.Instance;
     }
 
     /// <inheritdoc />
