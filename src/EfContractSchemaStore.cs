@@ -47,7 +47,7 @@ public sealed class EfContractSchemaStore : IContractSchemaStore
     {
         ArgumentNullException.ThrowIfNull(schema);
         var fieldsJson = CanonicalJson.Serialize(JsonSerializer.SerializeToNode(
-            ContractSchemaDocument.From(schema).Fields, DslJson.Options)!, false);
+            ContractSchemaDocument.From(schema).Fields, DslJson.Options)!);
 
         // Tracked query, so changing Fields on an existing row is picked up by SaveChangesAsync
         // without calling Update.

@@ -81,7 +81,7 @@ internal static class VersioningStore
             FromState = from is null ? null : (int)from,
             ToState = to is null ? null : (int)to,
             Timestamp = time.GetUtcNow(),
-            Details = details is null ? null : CanonicalJson.Serialize(details, false)
+            Details = details is null ? null : CanonicalJson.Serialize(details)
         });
     }
 
